@@ -216,6 +216,7 @@ class RomIntegrator
 
     static string LongPath(string path)
     {
+        if (Path.DirectorySeparatorChar != '\\') return path;
         if (path.StartsWith(@"\\?\")) return path;
         path = Path.GetFullPath(path);
         return path.StartsWith(@"\\") ? @"\\?\UNC\" + path.Substring(2) : @"\\?\" + path;
