@@ -67,13 +67,15 @@ static class Game
     static int Pos(int n) => (n + n / 170 + (n >= 170 ? 3 : 2)) * 4096;
     static int Link(int n) => ((n < 170 ? 0 : n / 170 * 171 + 1) + 1) * 4096 + n % 170 * 24 + 21;
 
+    static int Blocks(byte[] data) => data == null ? 0 : (data.Length + 4095) / 4096;
+
     static void BE(byte[] p, int at, long v, int count) { for (int i = count - 1; i >= 0; i--, v >>= 8) p[at + i] = (byte)v; }
 
     // A LIVE package of these entries (parent -1 is the root, data null a directory). Block 0
     // holds the file table, and each file's blocks are stored in reverse order.
     public static byte[] Live(params (string name, int parent, byte[] data)[] entries)
     {
-        int count = 1 + entries.Sum(e => e.data == null ? 0 : (e.data.Length + 4095) / 4096);
+        int count = 1 + entries.Sum(e => Blocks(e.data));
         var p = new byte[Pos(count - 1) + 4096];
         Encoding.ASCII.GetBytes("LIVE").CopyTo(p, 0);
         p[0x342] = 0x10; p[0x379] = 0x24; p[0x37B] = 1; p[0x37c] = 1;
@@ -81,7 +83,7 @@ static class Game
         for (int i = 0; i < entries.Length; i++)
         {
             var (name, parent, data) = entries[i];
-            int r = Pos(0) + i * 64, k = data == null ? 0 : (data.Length + 4095) / 4096;
+            int r = Pos(0) + i * 64, k = Blocks(data);
             Encoding.UTF8.GetBytes(name).CopyTo(p, r);
             p[r + 0x28] = (byte)(name.Length | (data == null ? 0x80 : 0));
             BE(p, r + 0x32, parent & 0xffff, 2);
