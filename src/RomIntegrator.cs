@@ -122,19 +122,19 @@ class RomIntegrator
             package = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read);
             try
             {
-                byte[] s = At(0, 925);
-                string type = Encoding.ASCII.GetString(s, 0, 4);
+                byte[] header = At(0, 925);
+                string type = Encoding.ASCII.GetString(header, 0, 4);
                 if (type != "LIVE" && type != "PIRS" && type != "CON ") throw new InvalidDataException("Select an Xbox Live Arcade LIVE/PIRS/CON package, not an ISO, ZIP or emulator save.");
                 // The header value is rounded up to a 4096-byte boundary. Example: 0xA000 stays
                 // 0xA000, and 0xA001 becomes 0xB000.
-                dataBase = (BE(s, 832, 4) + 4095) & ~4095L;
+                dataBase = (BE(header, 832, 4) + 4095) & ~4095L;
                 // Only this one table layout is handled, because Offset and Next assume it.
-                if (s[0x379] != 0x24 || (s[0x37B] & 1) == 0) throw new InvalidDataException("Unsupported STFS hash-table mode. Use the original XBLA LIVE package or an extracted game folder.");
-                int entries = s[0x37c] | (s[0x37d] << 8);
+                if (header[0x379] != 0x24 || (header[0x37B] & 1) == 0) throw new InvalidDataException("Unsupported STFS hash-table mode. Use the original XBLA LIVE package or an extracted game folder.");
+                int entries = header[0x37c] | (header[0x37d] << 8);
                 if (entries < 1 || entries > 4096) throw new InvalidDataException("Invalid ROM file table.");
                 // The file table is itself a block chain of `entries` blocks, and each record in
                 // it is 0x40 bytes.
-                byte[] table = Chain(LE3(s, 0x37e), entries * 4096);
+                byte[] table = Chain(LE3(header, 0x37e), entries * 4096);
                 var paths = new string[table.Length / 0x40];
                 var directory = new bool[paths.Length];
                 for (int i = 0; i < paths.Length; i++)
@@ -303,10 +303,10 @@ class RomIntegrator
 
         try
         {
-            using (var robot = new Source(source))
+            using (var rom = new Source(source))
                 foreach (GameFile file in manifest.original)
                 {
-                    byte[] data = robot.Read(file);
+                    byte[] data = rom.Read(file);
                     string target = SafePath(temp, "assets/" + file.path);
                     Directory.CreateDirectory(Path.GetDirectoryName(target));
                     File.WriteAllBytes(target, data);
@@ -316,11 +316,11 @@ class RomIntegrator
             {
                 // Enhanced files are built from originals that were already verified in the first
                 // pass, so manifest.original must list every file they depend on.
-                string originalDecoded = SafePath(temp, "assets/" + file.path);
+                string original = SafePath(temp, "assets/" + file.path);
                 string target = SafePath(temp, "assets-enhanced/" + file.path);
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
-                if (string.IsNullOrEmpty(file.patch)) File.Copy(originalDecoded, target);
-                else Patch(originalDecoded, target, file);
+                if (string.IsNullOrEmpty(file.patch)) File.Copy(original, target);
+                else Patch(original, target, file);
                 // Also covers plain copies, which Patch never verifies.
                 if (new FileInfo(target).Length != file.size || HashFile(target) != file.sha256)
                     throw new InvalidDataException("Integrated game data failed verification: " + file.path);
@@ -359,7 +359,7 @@ class RomIntegrator
             if (manifest == null || manifest.title != Brand || manifest.original == null || manifest.enhanced == null) throw new InvalidDataException("Installer game manifest is invalid.");
             if (args[0] == "validate")
             {
-                using (var robot = new Source(args[1])) foreach (GameFile file in manifest.original) robot.Read(file);
+                using (var rom = new Source(args[1])) foreach (GameFile file in manifest.original) rom.Read(file);
             }
             else if (args[0] == "prepare" && args.Length >= 3) Prepare(args[1], args[2], manifest);
             else throw new ArgumentException("Unknown ROM integration command.");
