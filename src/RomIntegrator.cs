@@ -81,7 +81,7 @@ class RomIntegrator
         {
             // Maps a data block number to the hash-table block that holds its entry, counting the
             // level-0 and level-1 tables laid out before each group of 170 and 28900 blocks.
-            long i = block < 170 ? 0 : (long)(block / 170 * 171 + block / 28900 + 1);
+            long i = block < 170 ? 0 : block / 170 * 171 + block / 28900 + 1;
             if (block >= 28900) i++;
             // Each hash entry is 24 bytes, and its last three bytes hold the next block number,
             // stored big-endian.
@@ -100,8 +100,7 @@ class RomIntegrator
                 // stops here instead of spinning forever.
                 if (block == 0xffffff || !seen.Add(block)) throw new InvalidDataException("Truncated or cyclic ROM block chain.");
                 int count = Math.Min(4096, size - done);
-                byte[] part = At(Offset(block), count);
-                Buffer.BlockCopy(part, 0, data, done, count);
+                Buffer.BlockCopy(At(Offset(block), count), 0, data, done, count);
                 done += count;
                 // The next block is looked up only while data remains, so the last block's link is
                 // never read.
@@ -204,10 +203,9 @@ class RomIntegrator
     {
         if (string.IsNullOrEmpty(relative) || Path.IsPathRooted(relative)) throw new InvalidDataException("Invalid data path.");
         string combined = Path.GetFullPath(Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar)));
-        string full = Path.GetFullPath(root);
         // Adding the separator stops a sibling folder such as "root2" from passing a StartsWith
         // check against "root".
-        string prefix = full.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        string prefix = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         if (!combined.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Data path escapes its destination.");
         // A \\?\ prefix lifts the usual path length limit. UNC shares need the \\?\UNC\ form
         // instead.
@@ -326,8 +324,7 @@ class RomIntegrator
                     throw new InvalidDataException("Integrated game data failed verification: " + file.path);
             }
 
-            string pack = File.ReadAllText(Path.Combine(Support, "graphics-pack.json"));
-            File.WriteAllText(SafePath(temp, "assets-enhanced/graphics-pack.json"), pack, new UTF8Encoding(false));
+            File.WriteAllText(SafePath(temp, "assets-enhanced/graphics-pack.json"), File.ReadAllText(Path.Combine(Support, "graphics-pack.json")), new UTF8Encoding(false));
             // Output appears only after every file has passed, so a failed run leaves no partial
             // folder.
             Directory.Move(LongPath(temp), LongPath(output));
